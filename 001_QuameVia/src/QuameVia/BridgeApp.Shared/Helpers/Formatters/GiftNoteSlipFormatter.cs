@@ -1,0 +1,152 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using QuameVia.Models;
+
+namespace QuameVia.Helpers.Formatters;
+
+public static class GiftNoteSlipFormatter
+{
+    private const int LabelColumnWidth = 14;
+
+    public static string BuildGiftNoteSlipText(GiftNoteHeaderDto header, IReadOnlyList<InvoiceLineDto> lines)
+    {
+        var sb = new StringBuilder();
+        var branch = string.IsNullOrWhiteSpace(header.BranchName) ? "BRANCH" : Truncate(header.BranchName.Trim(), 40);
+        sb.AppendLine(branch);
+        sb.AppendLine("Gift Note");
+        sb.AppendLine();
+
+        if (!string.IsNullOrWhiteSpace(header.GiftNoteNo))
+        {
+            sb.AppendLine(ClipRight(LabelValueLeft("Gift Note", header.GiftNoteNo), 40));
+        }
+
+        if (!string.IsNullOrWhiteSpace(header.InvoiceNo))
+        {
+            sb.AppendLine(ClipRight(LabelValueLeft("Invoice No", header.InvoiceNo), 40));
+        }
+
+        var customer = string.Join(" ", new[] { header.CustomerFirstName, header.CustomerSurname }.Where(s => !string.IsNullOrWhiteSpace(s)));
+        if (!string.IsNullOrWhiteSpace(customer))
+        {
+            sb.AppendLine(ClipRight(LabelValueLeft("To", customer), 40));
+        }
+
+        var dateText = header.Date.ToString("dd/MM/yyyy");
+        var timeText = header.PrintTime.ToString("HH:mm:ss");
+        sb.AppendLine(ClipRight(LabelValueLeft("Date", dateText), 40));
+        sb.AppendLine(ClipRight(LabelValueLeft("Time", timeText), 40));
+
+        var assistant = string.Join(" ", new[] { header.EmployeeFirstName, header.EmployeeSurname }.Where(s => !string.IsNullOrWhiteSpace(s)));
+        if (!string.IsNullOrWhiteSpace(assistant))
+        {
+            sb.AppendLine(ClipRight(LabelValueLeft("Assistant", assistant), 40));
+        }
+
+        sb.AppendLine(new string('-', 40));
+
+        var message = string.IsNullOrWhiteSpace(header.BranchMessage) ? "Thank you for shopping with us." : header.BranchMessage.Trim();
+        sb.AppendLine(CenterText(message, 40));
+
+        sb.AppendLine();
+        if (!string.IsNullOrWhiteSpace(header.BranchCondition))
+        {
+            foreach (var line in WrapText(header.BranchCondition, 40))
+            {
+                sb.AppendLine(line);
+            }
+
+            sb.AppendLine();
+        }
+
+        return sb.ToString();
+    }
+
+    private static string LabelValueLeft(string label, string value)
+    {
+        value ??= string.Empty;
+
+        label = (label ?? string.Empty).TrimEnd();
+
+        // Slips typically print "Label:" as the label.
+        if (!label.EndsWith(":", System.StringComparison.Ordinal))
+        {
+            label += ":";
+        }
+
+        var labelPadded = label.PadRight(LabelColumnWidth);
+        return labelPadded + " " + value;
+    }
+
+    private static string CenterText(string value, int width)
+    {
+        if (string.IsNullOrWhiteSpace(value))
+        {
+            return string.Empty;
+        }
+
+        value = value.Trim();
+        if (value.Length >= width)
+        {
+            return value.Substring(0, width);
+        }
+
+        var pad = (width - value.Length) / 2;
+        return new string(' ', pad) + value;
+    }
+
+    private static string Truncate(string value, int length)
+    {
+        if (string.IsNullOrEmpty(value))
+        {
+            return string.Empty;
+        }
+
+        return value.Length <= length ? value : value.Substring(0, length);
+    }
+
+    private static string ClipRight(string value, int width)
+    {
+        if (string.IsNullOrEmpty(value))
+        {
+            return string.Empty;
+        }
+
+        return value.Length <= width ? value : value.Substring(value.Length - width, width);
+    }
+
+    private static IEnumerable<string> WrapText(string text, int width)
+    {
+        if (string.IsNullOrWhiteSpace(text))
+        {
+            yield break;
+        }
+
+        var words = text.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+        var line = new StringBuilder();
+        foreach (var word in words)
+        {
+            if (line.Length == 0)
+            {
+                line.Append(word);
+                continue;
+            }
+
+            if (line.Length + 1 + word.Length <= width)
+            {
+                line.Append(' ').Append(word);
+                continue;
+            }
+
+            yield return line.ToString();
+            line.Clear();
+            line.Append(word);
+        }
+
+        if (line.Length > 0)
+        {
+            yield return line.ToString();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using QuameVia.Labels;
+using QuameVia.Models; 
+
+namespace QuameVia.Services.Printing;
+
+public interface IBarcodeLabelPrinter
+{
+    PrintJobResponse PrintLabels(PreparedBarcodeJob job);
+}

@@ -19,6 +19,8 @@ public sealed class LocalBridgeOptions
 
     public bool IsWildcardBinding => Host is "+" or "*";
 
+    public bool IsPublicHealthPath(string path) => path == BridgePaths.HealthPath;
+
     public bool TryGetListenAddress(out IPAddress address)
     {
         if (IsWildcardBinding)

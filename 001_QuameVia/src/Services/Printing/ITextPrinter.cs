@@ -6,4 +6,6 @@ public interface ITextPrinter
 {
     bool IsSupported { get; }
     PrintJobResponse PrintText(PrintJobRequest request);
+    PrintBridgeHealth GetHealth();
+    PrintBridgeVersion GetVersion();
 }

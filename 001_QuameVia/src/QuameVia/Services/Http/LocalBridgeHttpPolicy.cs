@@ -69,7 +69,7 @@ internal static class LocalBridgeHttpPolicy
         if (options.AllowLoopbackOrigins && IsLoopbackHost(parsedOrigin.Host))
             return true;
 
-        if (options.AllowTelnoLorSubdomains &&
+        if (options.AllowDalmetecErpSubdomains &&
             string.Equals(parsedOrigin.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) &&
             (string.Equals(parsedOrigin.Host, "bridge-vendor.example", StringComparison.OrdinalIgnoreCase) ||
              parsedOrigin.Host.EndsWith(".bridge-vendor.example", StringComparison.OrdinalIgnoreCase)))
@@ -292,6 +292,7 @@ internal sealed class LocalHttpRequest
 {
     public string Method { get; init; } = "";
     public string RawTarget { get; init; } = "/";
+    public string Path => RawTarget.Split('?', 2)[0];
     public Dictionary<string, string> Headers { get; init; } =
         new(StringComparer.OrdinalIgnoreCase);
     public string Body { get; init; } = "";

@@ -17,6 +17,10 @@ public sealed class WindowsTextPrinterAdapter : ITextPrinter, IBarcodeLabelPrint
 
     public bool IsSupported => true;
 
+    public PrintBridgeHealth GetHealth() => new() { PrintingSupported = true, Message = "Print bridge is ready." };
+
+    public PrintBridgeVersion GetVersion() => new();
+
     public PrintJobResponse PrintLabels(PreparedBarcodeJob job)
     {
         var result = new WindowsBarcodeLabelPrinter().Print(job);

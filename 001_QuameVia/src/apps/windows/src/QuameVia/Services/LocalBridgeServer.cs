@@ -216,9 +216,10 @@ public sealed class LocalBridgeServer
 
         try
         {
-            var request = await LocalHttpRequest.ReadAsync(
+            var request = await LocalHttpRequestReader.ReadAsync(
                 stream,
-                _securityOptions.RequestLimits,
+                _securityOptions.MaxHeaderBytes,
+                _securityOptions.MaxRequestBodyBytes,
                 requestToken);
             var headers = request.Headers;
             method = request.Method;

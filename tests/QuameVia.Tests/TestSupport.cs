@@ -49,6 +49,11 @@ internal sealed class TextOnlyPrinter : ITextPrinter
 
 internal static class TestNet
 {
+    /// <summary>Keeps the app data folder (device identity, secure storage) of the test run private.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UsePrivateAppData() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("quamevia-tests").FullName);
+
     public static int FreePort(IPAddress? address = null)
     {
         using var listener = new TcpListener(address ?? IPAddress.Loopback, 0);

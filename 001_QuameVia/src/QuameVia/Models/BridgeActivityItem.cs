@@ -45,7 +45,7 @@ public sealed class BridgeActivityItem
                 "/api/sbg-pos/query-status" => "Card transaction status",
                 "/api/sbg-pos/cancel" => "Card transaction cancellation",
                 "/api/sbg-pos/close-batch" or "/api/sbg-pos/settlement" => "Terminal settlement",
-                "/device/session" => "Secure device session",
+                "/api/device/session" => "Secure device session",
                 "/api/admin/devices/register" => "Device setup",
                 _ when Method.Equals("START", StringComparison.OrdinalIgnoreCase) =>
                     Server.Equals("Print Bridge", StringComparison.OrdinalIgnoreCase)
@@ -88,7 +88,7 @@ public sealed class BridgeActivityItem
     public bool IsUserVisible =>
         Method.Equals("START", StringComparison.OrdinalIgnoreCase) ||
         Server.Equals("Enrollment", StringComparison.OrdinalIgnoreCase) ||
-        Path.Equals("/device/session", StringComparison.OrdinalIgnoreCase) ||
+        Path.Equals("/api/device/session", StringComparison.OrdinalIgnoreCase) ||
         Path.StartsWith("/api/print", StringComparison.OrdinalIgnoreCase) ||
         Path.StartsWith("/api/sbg-pos/", StringComparison.OrdinalIgnoreCase);
 }

@@ -190,30 +190,30 @@ public sealed class DeviceSessionLocalServer
         using var _ = client;
         using var stream = client.GetStream();
 
-        stream.ReadTimeout = _securityOptions.RequestReadTimeoutMs;
+        stream.ReadTimeout = (int)_securityOptions.RequestTimeout.TotalMilliseconds;
 
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        linkedCts.CancelAfter(TimeSpan.FromMilliseconds(_securityOptions.RequestDeadlineMs));
+        linkedCts.CancelAfter(_securityOptions.RequestTimeout);
 
         try
         {
             LocalHttpRequest request;
             try
             {
-                request = await LocalHttpRequestReader.ReadAsync(stream, _securityOptions.MaxHeaderBytes, _securityOptions.MaxBodyBytes, _securityOptions.RequestReadTimeoutMs, linkedCts.Token);
+                request = await LocalHttpRequestReader.ReadAsync(stream, _securityOptions.MaxHeaderBytes, _securityOptions.MaxRequestBodyBytes, linkedCts.Token);
                 method = request.Method;
                 path = request.Path;
             }
-            catch (LocalHttpProtocolException ex)
+            catch (LocalHttpRequestException ex)
             {
                 var headers = BuildCorsHeaders(new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase));
                 await WriteJsonAsync(
                     stream,
                     ex.StatusCode,
-                    JsonSerializer.Serialize(new { ok = false, message = ex.Message, detail = ex.DetailCode, requestId = ex.RequestId }, _jsonOptions),
+                    JsonSerializer.Serialize(new { ok = false, message = ex.Message }, _jsonOptions),
                     linkedCts.Token,
                     headers);
-                Record(ex.StatusCode, string.IsNullOrWhiteSpace(ex.DetailCode) ? ex.Message : ex.DetailCode);
+                Record(ex.StatusCode, ex.Message);
                 return;
             }
 
@@ -221,7 +221,7 @@ public sealed class DeviceSessionLocalServer
 
             if (string.Equals(request.Method, "OPTIONS", StringComparison.OrdinalIgnoreCase))
             {
-                if (!LocalBridgeHttpPolicy.IsPolicyPermittedOrigin(request.Headers, _securityOptions))
+                if (!LocalBridgeHttpPolicy.IsRequestOriginAllowed(request.Headers, _securityOptions))
                 {
                     await WriteJsonAsync(
                         stream,

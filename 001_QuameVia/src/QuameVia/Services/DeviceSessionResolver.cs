@@ -169,7 +169,7 @@ public sealed class DeviceSessionResolver
         }
     }
 
-    private static string ExtractApiMessage(string raw, string fallback)
+    internal static string ExtractApiMessage(string raw, string fallback)
     {
         if (string.IsNullOrWhiteSpace(raw))
             return fallback;
@@ -199,6 +199,7 @@ public sealed class DeviceSessionResolver
     {
         Ok = false,
         StatusCode = statusCode,
+        RawJson = JsonSerializer.Serialize(new { ok = false, message }),
         Message = message
     };
 

@@ -8,6 +8,16 @@ namespace QuameVia.Services.Http;
 
 internal static class LocalBridgeHttpPolicy
 {
+    public const string AuthenticationSucceeded = "authenticated";
+    public const string OriginForbidden = "origin-forbidden";
+
+    public static string Authenticate(LocalHttpRequest request, LocalBridgeSecurityOptions options) =>
+        IsRequestOriginAllowed(request.Headers, options) ? AuthenticationSucceeded : OriginForbidden;
+
+    /// <summary>The session bridge answers three routes: GET /health, GET / and POST /api/device/session.</summary>
+    public static bool IsMethodAllowed(string path, string method, LocalBridgeSecurityOptions options) =>
+        path is "/health" or "/" or "/api/device/session" && method is "GET" or "POST" or "OPTIONS";
+
     public static bool IsRequestOriginAllowed(
         IReadOnlyDictionary<string, string> requestHeaders,
         LocalBridgeSecurityOptions options)

@@ -25,14 +25,20 @@ public static class MauiProgram
         builder.Services.AddSingleton(LocalBridgeSecurityOptions.FromEnvironment());
         builder.Services.AddSingleton<BridgeActivityService>();
         builder.Services.AddSingleton<BridgeUpdateService>();
-        builder.Services.AddSingleton<IBridgeUpdateInstaller, WindowsBridgeUpdateInstaller>();
+        if (OperatingSystem.IsWindows())
+            builder.Services.AddSingleton<IBridgeUpdateInstaller, WindowsBridgeUpdateInstaller>();
+        else
+            builder.Services.AddSingleton<IBridgeUpdateInstaller, UnsupportedBridgeUpdateInstaller>();
         builder.Services.AddSingleton<DeviceIdentityService>();
         builder.Services.AddSingleton<DevicePairingStore>();
         builder.Services.AddSingleton<DeviceEnrollmentService>();
         builder.Services.AddSingleton<DeviceSessionResolver>();
         builder.Services.AddSingleton<SbgPosTerminalClient>();
         builder.Services.AddSingleton<IZebraRawPrinter, ZebraRawPrinter>();
-        builder.Services.AddSingleton<ITextPrinter, WindowsTextPrinterAdapter>();
+        if (OperatingSystem.IsWindows())
+            builder.Services.AddSingleton<ITextPrinter, WindowsTextPrinterAdapter>();
+        else
+            builder.Services.AddSingleton<ITextPrinter, UnsupportedTextPrinter>();
         builder.Services.AddSingleton<LocalBridgeServer>();
         builder.Services.AddSingleton<DeviceSessionLocalServer>();
         builder.Services.AddSingleton<MainPageViewModel>();

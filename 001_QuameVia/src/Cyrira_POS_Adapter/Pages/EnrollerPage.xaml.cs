@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using Microsoft.Maui.Controls;
 using QuameVia.Models;
 using QuameVia.ViewModels;
@@ -6,7 +7,20 @@ namespace QuameVia;
 
 public partial class EnrollerPage : ContentPage
 {
+    private VerticalStackLayout SetupLayout;
+    private Grid SetupForm;
+    private VerticalStackLayout DeviceSection;
+    private VerticalStackLayout AuthoriseSection;
+
+    [MemberNotNull(nameof(SetupLayout), nameof(SetupForm), nameof(DeviceSection), nameof(AuthoriseSection))]
+    private void InitializeComponent()
+    {
+        Title = "Device setup";
+        Content = new ScrollView { Content = BuildEnrollmentContent() };
+    }
+
     // Enrollment progress card, result messages and the enrollment form, bound to MainPageViewModel.
+    [MemberNotNull(nameof(SetupLayout), nameof(SetupForm), nameof(DeviceSection), nameof(AuthoriseSection))]
     private View BuildEnrollmentContent()
     {
         var progressIndicator = new ActivityIndicator();
@@ -84,13 +98,15 @@ public partial class EnrollerPage : ContentPage
         var advancedSettingsButton = new Button();
         advancedSettingsButton.SetBinding(Button.TextProperty, nameof(MainPageViewModel.AdvancedSettingsButtonText));
         advancedSettingsButton.SetBinding(VisualElement.IsEnabledProperty, nameof(MainPageViewModel.IsNotBusy));
+        advancedSettingsButton.Clicked += OnToggleAdvancedClicked;
 
         var ipAddressEntry = new Entry();
         ipAddressEntry.SetBinding(Entry.TextProperty, nameof(MainPageViewModel.EnrollmentIpAddress));
         ipAddressEntry.SetBinding(VisualElement.IsEnabledProperty, nameof(MainPageViewModel.IsNotBusy));
 
-        var advancedActionButton = new Button();
+        var advancedActionButton = new Button { Text = "Detect IP address" };
         advancedActionButton.SetBinding(VisualElement.IsEnabledProperty, nameof(MainPageViewModel.IsNotBusy));
+        advancedActionButton.Clicked += OnDetectIpClicked;
 
         var advancedApiBaseEntry = new Entry();
         advancedApiBaseEntry.SetBinding(Entry.TextProperty, nameof(MainPageViewModel.EnrollmentApiBase));
@@ -112,31 +128,73 @@ public partial class EnrollerPage : ContentPage
         };
         advancedSettingsSection.SetBinding(VisualElement.IsVisibleProperty, nameof(MainPageViewModel.IsAdvancedSettingsVisible));
 
-        var enrollButton = new Button();
+        var enrollButton = new Button { Text = "Enroll device" };
         enrollButton.SetBinding(VisualElement.IsEnabledProperty, nameof(MainPageViewModel.IsNotBusy));
+        enrollButton.Clicked += OnEnrollClicked;
 
-        var secondaryButton = new Button();
+        var secondaryButton = new Button { Text = "Detect IP address" };
         secondaryButton.SetBinding(VisualElement.IsEnabledProperty, nameof(MainPageViewModel.IsNotBusy));
+        secondaryButton.Clicked += OnDetectIpClicked;
 
-        return new VerticalStackLayout
+        // OnSizeAllocated places the sections: side by side, or stacked on a narrow window.
+        var companySection = new VerticalStackLayout
         {
+            Spacing = 12,
             Children =
             {
-                progressCard,
-                successCard,
-                errorCard,
                 companyDomainEntry,
-                apiBaseEntry,
+                apiBaseEntry
+            }
+        };
+
+        DeviceSection = new VerticalStackLayout
+        {
+            Spacing = 12,
+            Children =
+            {
                 networkAdapterPicker,
                 branchIdEntry,
                 terminalNoEntry,
                 ipAddressDisplayLabel,
                 ipDetectionStatusLabel,
-                advancedSettingsButton,
-                advancedSettingsSection,
-                enrollButton,
                 secondaryButton
             }
         };
+
+        AuthoriseSection = new VerticalStackLayout
+        {
+            Spacing = 12,
+            Children =
+            {
+                advancedSettingsButton,
+                advancedSettingsSection,
+                enrollButton
+            }
+        };
+
+        SetupForm = new Grid
+        {
+            ColumnSpacing = 24,
+            RowSpacing = 20,
+            Children =
+            {
+                companySection,
+                DeviceSection,
+                AuthoriseSection
+            }
+        };
+
+        SetupLayout = new VerticalStackLayout
+        {
+            Spacing = 20,
+            Children =
+            {
+                progressCard,
+                successCard,
+                errorCard,
+                SetupForm
+            }
+        };
+        return SetupLayout;
     }
 }

@@ -32,9 +32,9 @@ internal sealed class SessionRig : IAsyncDisposable
             new DeviceEnrollmentService(NullLogger<DeviceEnrollmentService>.Instance),
             new DeviceIdentityService(),
             Activity,
-            new PrintBridge(new UnsupportedPrinterDouble()).Server,
+            new PrintBridge(new Services.Printing.UnsupportedTextPrinter()).Server,
             Server,
-            new UnsupportedPrinterDouble(),
+            new Services.Printing.UnsupportedTextPrinter(),
             NullLogger<MainPageViewModel>.Instance)
         {
             EnrollmentApiBase = Erp.BaseUrl,
@@ -90,14 +90,6 @@ internal sealed class SessionRig : IAsyncDisposable
         await Server.StopAsync();
         await Erp.StopAsync();
     }
-}
-
-internal sealed class UnsupportedPrinterDouble : Services.Printing.ITextPrinter
-{
-    public bool IsSupported => false;
-    public PrintJobResponse PrintText(PrintJobRequest request) => new();
-    public PrintBridgeHealth GetHealth() => new();
-    public PrintBridgeVersion GetVersion() => new();
 }
 
 public sealed class DeviceSessionTests

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using QuameVia.Stubs.SbgTerminal;
 
@@ -138,6 +140,31 @@ public sealed class CardPaymentTests
         Assert.Equal(HttpStatusCode.BadGateway, status);
         Assert.True(body.GetProperty("retryAllowed").GetBoolean());
         Assert.Equal("DUPLICATE TRANSACTION", body.GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task A_stray_byte_before_the_response_frame_is_skipped()
+    {
+        using var terminal = new TcpListener(IPAddress.Parse(TerminalAddress), 0);
+        terminal.Start();
+        var answer = Task.Run(async () =>
+        {
+            using var client = await terminal.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var buffer = new byte[4096];
+            while (Array.IndexOf(buffer, (byte)0x03, 0, await stream.ReadAsync(buffer)) < 0) { }
+            await stream.WriteAsync(Encoding.UTF8.GetBytes("\u0005\u0002<Message><Header><RESULT>APPROVED</RESULT>" +
+                "<ISO_RESPONSE_CODE>00</ISO_RESPONSE_CODE><TRANSACTION_ID>K1</TRANSACTION_ID></Header></Message>\u0003"));
+        });
+        await using var bridge = await PrintBridge.StartAsync();
+        var port = ((IPEndPoint)terminal.LocalEndpoint).Port;
+
+        var (status, body) = await bridge.PostAsync("/api/sbg-pos/purchase",
+            $"{{\"posAddress\":\"{TerminalAddress}\",\"posPort\":{port},\"amount\":5,\"transactionId\":\"K1\"}}");
+        await answer;
+
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.True(JsonDocument.Parse(body).RootElement.GetProperty("approved").GetBoolean());
     }
 
     [Theory]

@@ -1,6 +1,9 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using QuameVia.Models;
+using QuameVia.Services.Printing;
 
 namespace QuameVia.Tests;
 
@@ -19,6 +22,28 @@ public sealed class PrintBridgeTests
         Assert.Contains("\"printerUsed\":\"Pitman\"", body);
         var job = Assert.Single(bridge.Recorder.TextJobs);
         Assert.Equal(("Hello till", "Pitman", "Test"), (job.Content, job.PrinterNameContains, job.JobName));
+    }
+
+    [Fact]
+    public async Task Zebra_printer_that_sends_no_reply_gives_an_empty_reply_after_the_read_timeout()
+    {
+        using var printer = new TcpListener(IPAddress.Loopback, 0);
+        printer.Start();
+        var received = Task.Run(async () =>
+        {
+            using var client = await printer.AcceptTcpClientAsync();
+            var buffer = new byte[64];
+            var read = await client.GetStream().ReadAsync(buffer);
+            await Task.Delay(3000);
+            return Encoding.UTF8.GetString(buffer, 0, read);
+        });
+
+        var reply = await new ZebraRawPrinter()
+            .SendAndReceiveAsync("127.0.0.1", ((IPEndPoint)printer.LocalEndpoint).Port, "^XA^XZ", 300)
+            .WaitAsync(TimeSpan.FromSeconds(2));
+
+        Assert.Equal("", reply);
+        Assert.Equal("^XA^XZ", await received);
     }
 
     public static TheoryData<string, string, string, string[]> Slips => new()

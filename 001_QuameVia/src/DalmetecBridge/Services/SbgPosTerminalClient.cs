@@ -200,8 +200,7 @@ public sealed class SbgPosTerminalClient
                         started = true;
                         continue;
                     }
-                    if (char.IsWhiteSpace((char)value)) continue;
-                    started = true;
+                    continue;
                 }
 
                 if (value == (byte)Etx)

@@ -33,6 +33,7 @@ public partial class ErpLoginPage : ContentPage
     {
         if (!_sessionBridge.IsRunning)
         {
+            forceReload = true;
             ShowStatus("Starting secure login", "Preparing the local device session service.", true);
             for (var attempt = 0; attempt < 20 && !_sessionBridge.IsRunning; attempt++)
             {

@@ -179,7 +179,8 @@ public sealed class DeviceSessionResolver
             using var doc = JsonDocument.Parse(raw);
             foreach (var name in new[] { "message", "detail", "title" })
             {
-                if (doc.RootElement.TryGetProperty(name, out var value) &&
+                if (doc.RootElement.ValueKind == JsonValueKind.Object &&
+                    doc.RootElement.TryGetProperty(name, out var value) &&
                     value.ValueKind == JsonValueKind.String &&
                     !string.IsNullOrWhiteSpace(value.GetString()))
                 {

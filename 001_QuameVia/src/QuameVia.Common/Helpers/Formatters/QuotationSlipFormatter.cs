@@ -244,7 +244,7 @@ public static class QuotationSlipFormatter
     {
         if (string.IsNullOrEmpty(value)) return string.Empty;
         if (value.Length <= width) return value;
-        return value.Substring(value.Length - width, width);
+        return value.Substring(0, width);
     }
 
     private static IEnumerable<string> WrapText(string text, int width)

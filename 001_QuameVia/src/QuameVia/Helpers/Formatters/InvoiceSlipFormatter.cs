@@ -271,12 +271,12 @@ public static class InvoiceSlipFormatter
         return value.Length <= length ? value : value[..length];
     }
 
-    // Hard-cap every line at `width`, keeping its right end. Callers must
+    // Hard-cap every line at `width`, clipping its right end. Callers must
     // pre-build a fixed-width layout.
     private static string ClipRight(string value, int width)
     {
         if (string.IsNullOrEmpty(value)) return string.Empty;
-        return value.Length <= width ? value : value[^width..];
+        return value.Length <= width ? value : value[..width];
     }
 
     // Simple word-wrap for addresses / conditions / branch messages.

@@ -49,7 +49,9 @@ public sealed class ZebraRawPrinter : IZebraRawPrinter
             {
                 while (true)
                 {
-                    var read = await stream.ReadAsync(buffer.AsMemory(0, buffer.Length), cts.Token);
+                    using var readCts = CancellationTokenSource.CreateLinkedTokenSource(cts.Token);
+                    readCts.CancelAfter(readTimeoutMs);
+                    var read = await stream.ReadAsync(buffer.AsMemory(0, buffer.Length), readCts.Token);
                     if (read <= 0)
                         break;
 
@@ -63,6 +65,9 @@ public sealed class ZebraRawPrinter : IZebraRawPrinter
                 }
             }
             catch (IOException)
+            {
+            }
+            catch (OperationCanceledException) when (!cts.IsCancellationRequested)
             {
             }
 

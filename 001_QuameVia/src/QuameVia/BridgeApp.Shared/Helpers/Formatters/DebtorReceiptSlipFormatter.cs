@@ -150,7 +150,7 @@ public static class DebtorReceiptSlipFormatter
             return string.Empty;
         }
 
-        return value.Length <= width ? value : value.Substring(value.Length - width, width);
+        return value.Length <= width ? value : value.Substring(0, width);
     }
 
     private static IEnumerable<string> WrapText(string text, int width)

@@ -145,7 +145,7 @@ public static class LaybyReceiptSlipFormatter
             return string.Empty;
         }
 
-        return value.Length <= width ? value : value.Substring(value.Length - width, width);
+        return value.Length <= width ? value : value.Substring(0, width);
     }
 
     private static IEnumerable<string> WrapText(string text, int width)

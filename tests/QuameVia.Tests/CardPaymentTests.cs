@@ -152,7 +152,8 @@ public sealed class CardPaymentTests
             using var client = await terminal.AcceptTcpClientAsync();
             var stream = client.GetStream();
             var buffer = new byte[4096];
-            while (Array.IndexOf(buffer, (byte)0x03, 0, await stream.ReadAsync(buffer)) < 0) { }
+            int read;
+            while ((read = await stream.ReadAsync(buffer)) > 0 && Array.IndexOf(buffer, (byte)0x03, 0, read) < 0) { }
             await stream.WriteAsync(Encoding.UTF8.GetBytes("\u0005\u0002<Message><Header><RESULT>APPROVED</RESULT>" +
                 "<ISO_RESPONSE_CODE>00</ISO_RESPONSE_CODE><TRANSACTION_ID>K1</TRANSACTION_ID></Header></Message>\u0003"));
         });

@@ -29,21 +29,16 @@ public sealed class PrintBridgeTests
     {
         using var printer = new TcpListener(IPAddress.Loopback, 0);
         printer.Start();
-        var received = Task.Run(async () =>
-        {
-            using var client = await printer.AcceptTcpClientAsync();
-            var buffer = new byte[64];
-            var read = await client.GetStream().ReadAsync(buffer);
-            await Task.Delay(3000);
-            return Encoding.UTF8.GetString(buffer, 0, read);
-        });
+        var accepted = printer.AcceptTcpClientAsync();
 
         var reply = await new ZebraRawPrinter()
             .SendAndReceiveAsync("127.0.0.1", ((IPEndPoint)printer.LocalEndpoint).Port, "^XA^XZ", 300)
             .WaitAsync(TimeSpan.FromSeconds(2));
 
         Assert.Equal("", reply);
-        Assert.Equal("^XA^XZ", await received);
+        using var client = await accepted;
+        var buffer = new byte[64];
+        Assert.Equal("^XA^XZ", Encoding.UTF8.GetString(buffer, 0, await client.GetStream().ReadAsync(buffer)));
     }
 
     public static TheoryData<string, string, string, string[]> Slips => new()

@@ -1,550 +1,210 @@
-using Microsoft.Maui.Graphics;
-using System.Collections.Specialized;
-using System.Diagnostics.CodeAnalysis;
-using Microsoft.Maui.Controls.Shapes;
-using Microsoft.Maui.Controls.Xaml;
-using Microsoft.Maui.Controls.Xaml.Internals;
+using System.Runtime.InteropServices;
+using Microsoft.Extensions.Logging;
+using Microsoft.Maui.Dispatching;
+using QuameVia.Helpers;
 using QuameVia.Models;
+using QuameVia.Services;
 using QuameVia.ViewModels;
 
 namespace QuameVia;
 
 public partial class MainPage : ContentPage
 {
-    private VerticalStackLayout PageLayout;
-    private Image HeroEmblem;
-    private Grid ServiceCards;
-    private Border PrintCard;
-    private Border SessionCard;
-    private Border PairingCard;
-    private Grid UpdateHeader;
-    private Button CheckUpdatesButton;
-    private Label UpdateStatusLabel;
-    private ProgressBar UpdateProgressBar;
+	private readonly MainPageViewModel _viewModel;
+	private IDispatcherTimer? _statusTimer;
+	private readonly BridgeUpdateService _updates;
+	private readonly IBridgeUpdateInstaller _updateInstaller;
+	private readonly ILogger<MainPage> _logger;
+	private bool _checkingForUpdates;
+	private DateTimeOffset _nextUpdateCheck;
+	private (string Version, long Build)? _lastStartedRelease;
+	private bool? _compactLayout;
 
-    public MainPage()
-    {
-        InitializeComponent();
-    }
+	public MainPage(
+		MainPageViewModel viewModel,
+		BridgeUpdateService updates,
+		IBridgeUpdateInstaller updateInstaller,
+		ILogger<MainPage> logger)
+	{
+		InitializeComponent();
+		BindingContext = _viewModel = viewModel;
+		_updates = updates;
+		_updateInstaller = updateInstaller;
+		_logger = logger;
 
-    [MemberNotNull(
-        nameof(PageLayout),
-        nameof(HeroEmblem),
-        nameof(ServiceCards),
-        nameof(PrintCard),
-        nameof(SessionCard),
-        nameof(PairingCard),
-        nameof(UpdateHeader),
-        nameof(CheckUpdatesButton),
-        nameof(UpdateStatusLabel),
-        nameof(UpdateProgressBar))]
-    private void InitializeComponent()
-    {
-        Title = "Overview";
+		if (OperatingSystem.IsWindows() && Environment.GetCommandLineArgs().Contains("--update-recovery"))
+		{
+			_nextUpdateCheck = DateTimeOffset.UtcNow.AddMinutes(15);
+			UpdateStatusLabel.Text = "The update could not install. Bridge has reopened and will retry in 15 minutes. Use Check for updates to retry now.";
+		}
+	}
 
-        // Header
-        var headerEmblem = new Image
-        {
-            Source = ImageSource.FromFile("quantum_tunnel.png"),
-            WidthRequest = 54,
-            HeightRequest = 54,
-            Aspect = Aspect.AspectFit,
-        };
-        SemanticProperties.SetDescription(headerEmblem, "Bridge quantum tunnel emblem");
+	protected override void OnAppearing()
+	{
+		base.OnAppearing();
+		_viewModel.RefreshStatus();
+		_statusTimer ??= CreateStatusTimer();
+		if (!_statusTimer.IsRunning)
+		{
+			_statusTimer.Start();
+		}
+		_ = CheckForUpdatesAsync();
+	}
 
-        var refreshButton = new Button
-        {
-            Text = "Refresh",
-            Style = (Style)FindResource("SecondaryButtonStyle"),
-            VerticalOptions = LayoutOptions.Center,
-        };
-        refreshButton.Clicked += OnRefreshClicked;
-        Grid.SetColumn(refreshButton, 1);
+	protected override void OnDisappearing()
+	{
+		_statusTimer?.Stop();
+		base.OnDisappearing();
+	}
 
-        var header = new Grid
-        {
-            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
-            ColumnSpacing = 16,
-            Children =
-            {
-                new HorizontalStackLayout
-                {
-                    Spacing = 12,
-                    VerticalOptions = LayoutOptions.Center,
-                    Children =
-                    {
-                        headerEmblem,
-                        new VerticalStackLayout
-                        {
-                            Spacing = 0,
-                            VerticalOptions = LayoutOptions.Center,
-                            Children =
-                            {
-                                new Label
-                                {
-                                    Text = "Bridge",
-                                    FontFamily = "OpenSansSemibold",
-                                    FontSize = 30,
-                                    CharacterSpacing = -1,
-                                },
-                                new Label
-                                {
-                                    Text = "by Corvane",
-                                    Style = (Style)FindResource("CaptionStyle"),
-                                    FontSize = 11,
-                                    CharacterSpacing = 0.6,
-                                },
-                            },
-                        },
-                    },
-                },
-                refreshButton,
-            },
-        };
+	protected override void OnSizeAllocated(double width, double height)
+	{
+		base.OnSizeAllocated(width, height);
+		var compact = width < 720;
+		if (_compactLayout == compact)
+		{
+			return;
+		}
+		_compactLayout = compact;
+		PageLayout.Padding = compact ? new Thickness(20, 24) : new Thickness(32, 28);
+		HeroEmblem.IsVisible = !compact;
+		ServiceCards.ColumnDefinitions.Clear();
+		ServiceCards.RowDefinitions.Clear();
+		foreach (var (view, index) in new[] { PrintCard, SessionCard, PairingCard }.Select((view, index) => (view, index)))
+		{
+			if (compact)
+			{
+				ServiceCards.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+			}
+			else
+			{
+				ServiceCards.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+			}
+			Grid.SetRow(view, compact ? index : 0);
+			Grid.SetColumn(view, compact ? 0 : index);
+		}
+		if (compact)
+		{
+			ServiceCards.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+		}
+		UpdateHeader.RowDefinitions.Clear();
+		UpdateHeader.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+		if (compact)
+		{
+			UpdateHeader.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+		}
+		Grid.SetColumn(CheckUpdatesButton, compact ? 0 : 1);
+		Grid.SetRow(CheckUpdatesButton, compact ? 1 : 0);
+		CheckUpdatesButton.HorizontalOptions = compact ? LayoutOptions.Start : LayoutOptions.End;
+	}
 
-        // Hero card
-        var eyebrowLabel = new Label
-        {
-            Text = "YOUR LOCAL CONNECTION",
-            FontFamily = "OpenSansSemibold",
-            FontSize = 10,
-            CharacterSpacing = 2.2,
-        };
-        SetResource(eyebrowLabel, Label.TextColorProperty, "BrandAccent");
+	private void OnRefreshClicked(object? sender, EventArgs eventArgs)
+	{
+		_viewModel.RefreshStatus();
+	}
 
-        var introLabel = new Label
-        {
-            Text = "A seamless link between Corvane ERP and the devices you work with.",
-            FontSize = 14,
-            LineBreakMode = LineBreakMode.WordWrap,
-            MaximumWidthRequest = 480,
-        };
-        SetResource(introLabel, Label.TextColorProperty, "HeroText");
+	private async void OnCheckForUpdatesClicked(object? sender, EventArgs eventArgs)
+	{
+		await CheckForUpdatesAsync(manual: true);
+	}
 
-        var statusDot = new Ellipse
-        {
-            WidthRequest = 7,
-            HeightRequest = 7,
-            VerticalOptions = LayoutOptions.Center,
-        };
-        SetResource(statusDot, Shape.FillProperty, "BrandAccent");
-        var serviceIssueTrigger = new DataTrigger(typeof(Ellipse))
-        {
-            Binding = new Binding(nameof(MainPageViewModel.HasServiceIssue)),
-            Value = true,
-        };
-        serviceIssueTrigger.Setters.Add(new Setter
-        {
-            Property = Shape.FillProperty,
-            Value = new SolidColorBrush(Color.FromArgb("#F2BA6A")),
-        });
-        statusDot.Triggers.Add(serviceIssueTrigger);
+	public async Task CheckForUpdatesAsync(bool manual = false)
+	{
+		if (_checkingForUpdates || (!manual && DateTimeOffset.UtcNow < _nextUpdateCheck))
+		{
+			return;
+		}
+		if (!OperatingSystem.IsWindows() && !OperatingSystem.IsAndroid())
+		{
+			return;
+		}
 
-        var statusHeadlineLabel = new Label
-        {
-            TextColor = Color.FromArgb("#E5F9F4"),
-            FontFamily = "OpenSansSemibold",
-            FontSize = 13,
-        };
-        statusHeadlineLabel.SetBinding(Label.TextProperty, nameof(MainPageViewModel.StatusHeadline));
+		_checkingForUpdates = true;
+		CheckUpdatesButton.IsEnabled = false;
+		_nextUpdateCheck = DateTimeOffset.UtcNow.AddMinutes(5);
+		try
+		{
+			UpdateStatusLabel.Text = "Checking for updates…";
+			var release = await _updates.GetLatestAsync();
+			if (!release.IsNewerThan(BridgeProductInfo.Version, BridgeProductInfo.Build))
+			{
+				UpdateStatusLabel.Text = "Bridge is up to date. Updates install automatically.";
+				if (manual)
+				{
+					await DisplayAlertAsync("Bridge is up to date", $"You have version {BridgeProductInfo.Version} (build {BridgeProductInfo.Build}).", "OK");
+				}
+				return;
+			}
 
-        var statusLabel = new Label
-        {
-            FontSize = 12,
-            LineBreakMode = LineBreakMode.WordWrap,
-            MaximumWidthRequest = 530,
-        };
-        statusLabel.SetBinding(Label.TextProperty, nameof(MainPageViewModel.Status));
-        SetResource(statusLabel, Label.TextColorProperty, "HeroText");
+			var releaseId = (release.Version, release.Build);
+			if (!manual && _lastStartedRelease == releaseId)
+			{
+				UpdateStatusLabel.Text = "Update downloaded. Use Check for updates to complete installation.";
+				return;
+			}
 
-        HeroEmblem = new Image
-        {
-            Source = ImageSource.FromFile("quantum_tunnel.png"),
-            WidthRequest = 220,
-            HeightRequest = 220,
-            Aspect = Aspect.AspectFit,
-            VerticalOptions = LayoutOptions.Center,
-        };
-        SemanticProperties.SetDescription(HeroEmblem, "Concentric rings opening into a quantum tunnel");
-        Grid.SetColumn(HeroEmblem, 1);
+			UpdateStatusLabel.Text = $"Downloading version {release.Version} (build {release.Build})…";
+			UpdateProgressBar.Progress = 0;
+			UpdateProgressBar.IsVisible = true;
+			var progress = new Progress<double>(value => UpdateProgressBar.Progress = value);
+			var platform = OperatingSystem.IsWindows() ? "windows" : "android";
+			var packagePath = await _updates.DownloadAsync(
+				release,
+				platform,
+				Path.Combine(FileSystem.Current.CacheDirectory, "bridge-updates"),
+				progress);
+			UpdateProgressBar.IsVisible = false;
+			UpdateStatusLabel.Text = OperatingSystem.IsWindows()
+				? "Installing update. Bridge will reopen automatically…"
+				: "Installing update. Approve installation if Android requests it.";
+			_lastStartedRelease = releaseId;
+			await _updateInstaller.InstallAsync(packagePath);
+		}
+		catch (Exception ex)
+		{
+			if (ex is BridgeUpdateConsentException)
+			{
+				UpdateStatusLabel.Text = "Update downloaded. Use Check for updates when you are ready to approve installation.";
+			}
+			else
+			{
+				_lastStartedRelease = null;
+				_nextUpdateCheck = DateTimeOffset.UtcNow.AddMinutes(1);
+				UpdateStatusLabel.Text = "Update could not finish. Bridge will retry automatically; use Check for updates to retry now.";
+			}
+			_logger.LogWarning(ex, "Bridge automatic update failed.");
+			if (manual)
+			{
+				await DisplayAlertAsync("Could not update Bridge", "The update could not finish. Check your internet connection and try again. " + ex.Message, "OK");
+			}
+		}
+		finally
+		{
+			_checkingForUpdates = false;
+			CheckUpdatesButton.IsEnabled = true;
+			UpdateProgressBar.IsVisible = false;
+		}
+	}
 
-        var heroCard = new Border
-        {
-            Style = (Style)FindResource("HeroCardStyle"),
-            Content = new Grid
-            {
-                ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
-                ColumnSpacing = 24,
-                Children =
-                {
-                    new VerticalStackLayout
-                    {
-                        Spacing = 14,
-                        VerticalOptions = LayoutOptions.Center,
-                        Children =
-                        {
-                            eyebrowLabel,
-                            new Label
-                            {
-                                Text = "Everything, connected.",
-                                Style = (Style)FindResource("HeroTitleStyle"),
-                            },
-                            introLabel,
-                            new HorizontalStackLayout
-                            {
-                                Spacing = 8,
-                                Margin = new Thickness(0, 8, 0, 0),
-                                Children = { statusDot, statusHeadlineLabel },
-                            },
-                            statusLabel,
-                        },
-                    },
-                    HeroEmblem,
-                },
-            },
-        };
+	private void OnClearActivityClicked(object? sender, EventArgs eventArgs)
+	{
+		_viewModel.ClearActivity();
+	}
 
-        // Connected services
-        var printStatusLabel = new Label { Style = (Style)FindResource("SuccessTextStyle") };
-        printStatusLabel.SetBinding(Label.TextProperty, nameof(MainPageViewModel.PrintBridgeStatus));
-        printStatusLabel.Triggers.Add(CreateNotReadyTrigger(nameof(MainPageViewModel.IsPrintServiceReady)));
+	private void OnManagePairingClicked(object? sender, EventArgs eventArgs)
+	{
+		if (Parent is TabbedPage tabs && tabs.Children.Count > 1)
+		{
+			tabs.CurrentPage = tabs.Children[1];
+		}
+	}
 
-        var printingDetailLabel = new Label
-        {
-            Style = (Style)FindResource("BodySecondaryStyle"),
-            FontSize = 12,
-        };
-        printingDetailLabel.SetBinding(Label.TextProperty, nameof(MainPageViewModel.PrintingStatus));
+	private IDispatcherTimer CreateStatusTimer()
+	{
+		var timer = Dispatcher.CreateTimer();
+		timer.Interval = TimeSpan.FromSeconds(5);
+		timer.Tick += (_, _) => _viewModel.RefreshStatus();
+		return timer;
+	}
 
-        PrintCard = new Border
-        {
-            Style = (Style)FindResource("CardStyle"),
-            Content = new VerticalStackLayout
-            {
-                Spacing = 12,
-                Children =
-                {
-                    CreateIconWell("ic_print.png", "Printer"),
-                    new Label
-                    {
-                        Text = "Printing & payments",
-                        Style = (Style)FindResource("ServiceTitleStyle"),
-                    },
-                    printStatusLabel,
-                    printingDetailLabel,
-                },
-            },
-        };
-
-        var sessionStatusLabel = new Label { Style = (Style)FindResource("SuccessTextStyle") };
-        sessionStatusLabel.SetBinding(Label.TextProperty, nameof(MainPageViewModel.SessionBridgeStatus));
-        sessionStatusLabel.Triggers.Add(CreateNotReadyTrigger(nameof(MainPageViewModel.IsSessionServiceReady)));
-
-        SessionCard = new Border
-        {
-            Style = (Style)FindResource("CardStyle"),
-            Content = new VerticalStackLayout
-            {
-                Spacing = 12,
-                Children =
-                {
-                    CreateIconWell("ic_session.png", "Secure lock"),
-                    new Label
-                    {
-                        Text = "Secure sessions",
-                        Style = (Style)FindResource("ServiceTitleStyle"),
-                    },
-                    sessionStatusLabel,
-                    new Label
-                    {
-                        Text = "A trusted connection for approved Corvane ERP devices.",
-                        Style = (Style)FindResource("BodySecondaryStyle"),
-                        FontSize = 12,
-                    },
-                },
-            },
-        };
-        Grid.SetColumn(SessionCard, 1);
-
-        var manageButton = new Button
-        {
-            Text = "Manage →",
-            Style = (Style)FindResource("QuietButtonStyle"),
-            VerticalOptions = LayoutOptions.Center,
-        };
-        manageButton.Clicked += OnManagePairingClicked;
-        Grid.SetColumn(manageButton, 1);
-
-        var pairingHeadlineLabel = new Label { Style = (Style)FindResource("ServiceStateStyle") };
-        pairingHeadlineLabel.SetBinding(Label.TextProperty, nameof(MainPageViewModel.PairingHeadline));
-
-        var pairingSummaryLabel = new Label
-        {
-            Style = (Style)FindResource("BodySecondaryStyle"),
-            FontSize = 12,
-        };
-        pairingSummaryLabel.SetBinding(Label.TextProperty, nameof(MainPageViewModel.PairingSummary));
-
-        PairingCard = new Border
-        {
-            Style = (Style)FindResource("CardStyle"),
-            Content = new VerticalStackLayout
-            {
-                Spacing = 12,
-                Children =
-                {
-                    new Grid
-                    {
-                        ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
-                        Children =
-                        {
-                            CreateIconWell("ic_device.png", "Device"),
-                            manageButton,
-                        },
-                    },
-                    new Label
-                    {
-                        Text = "Device pairing",
-                        Style = (Style)FindResource("ServiceTitleStyle"),
-                    },
-                    pairingHeadlineLabel,
-                    pairingSummaryLabel,
-                },
-            },
-        };
-        Grid.SetColumn(PairingCard, 2);
-
-        ServiceCards = new Grid
-        {
-            ColumnDefinitions =
-            {
-                new ColumnDefinition(GridLength.Star),
-                new ColumnDefinition(GridLength.Star),
-                new ColumnDefinition(GridLength.Star),
-            },
-            ColumnSpacing = 16,
-            RowSpacing = 14,
-            Children = { PrintCard, SessionCard, PairingCard },
-        };
-
-        var servicesSection = new VerticalStackLayout
-        {
-            Spacing = 14,
-            Children =
-            {
-                new Label
-                {
-                    Text = "Connected services",
-                    Style = (Style)FindResource("SectionTitleStyle"),
-                },
-                ServiceCards,
-            },
-        };
-
-        // Activity
-        var clearButton = new Button
-        {
-            Text = "Clear",
-            Style = (Style)FindResource("QuietButtonStyle"),
-        };
-        clearButton.Clicked += OnClearActivityClicked;
-        Grid.SetColumn(clearButton, 1);
-
-        var emptyIconWell = CreateIconWell("ic_activity.png", null);
-        emptyIconWell.HorizontalOptions = LayoutOptions.Center;
-
-        var activityList = new CollectionView
-        {
-            SelectionMode = SelectionMode.None,
-            HeightRequest = 260,
-            EmptyView = new VerticalStackLayout
-            {
-                Spacing = 10,
-                Padding = new Thickness(20, 28),
-                HorizontalOptions = LayoutOptions.Center,
-                VerticalOptions = LayoutOptions.Center,
-                Children =
-                {
-                    emptyIconWell,
-                    new Label
-                    {
-                        Text = "Ready when you are",
-                        Style = (Style)FindResource("ServiceTitleStyle"),
-                        HorizontalTextAlignment = TextAlignment.Center,
-                    },
-                    new Label
-                    {
-                        Text = "Print, payment and session activity will appear here.",
-                        Style = (Style)FindResource("CaptionStyle"),
-                        HorizontalTextAlignment = TextAlignment.Center,
-                    },
-                },
-            },
-            ItemTemplate = new DataTemplate(CreateActivityItemView),
-        };
-        activityList.SetBinding(ItemsView.ItemsSourceProperty, nameof(MainPageViewModel.BridgeActivityItems));
-
-        var activityCard = new Border
-        {
-            Style = (Style)FindResource("CardStyle"),
-            Content = new VerticalStackLayout
-            {
-                Spacing = 18,
-                Children =
-                {
-                    new Grid
-                    {
-                        ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
-                        ColumnSpacing = 12,
-                        Children =
-                        {
-                            new VerticalStackLayout
-                            {
-                                Spacing = 4,
-                                Children =
-                                {
-                                    new Label
-                                    {
-                                        Text = "Activity",
-                                        Style = (Style)FindResource("SectionTitleStyle"),
-                                    },
-                                    new Label
-                                    {
-                                        Text = "Your latest device and service requests.",
-                                        Style = (Style)FindResource("CaptionStyle"),
-                                    },
-                                },
-                            },
-                            clearButton,
-                        },
-                    },
-                    activityList,
-                },
-            },
-        };
-
-        // Updates
-        var versionLabel = new Label
-        {
-            Style = (Style)FindResource("CaptionStyle"),
-            FontSize = 11,
-        };
-        versionLabel.SetBinding(Label.TextProperty, nameof(MainPageViewModel.VersionText));
-
-        CheckUpdatesButton = new Button
-        {
-            Text = "Check for updates",
-            Style = (Style)FindResource("SecondaryButtonStyle"),
-        };
-        CheckUpdatesButton.Clicked += OnCheckForUpdatesClicked;
-        Grid.SetColumn(CheckUpdatesButton, 1);
-
-        UpdateHeader = new Grid
-        {
-            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
-            RowSpacing = 12,
-            Children =
-            {
-                new VerticalStackLayout
-                {
-                    Spacing = 4,
-                    VerticalOptions = LayoutOptions.Center,
-                    Children =
-                    {
-                        new Label
-                        {
-                            Text = "Always up to date",
-                            FontFamily = "OpenSansSemibold",
-                            FontSize = 13,
-                        },
-                        versionLabel,
-                    },
-                },
-                CheckUpdatesButton,
-            },
-        };
-
-        UpdateStatusLabel = new Label
-        {
-            Text = "Updates download and install automatically.",
-            Style = (Style)FindResource("CaptionStyle"),
-            FontSize = 11,
-        };
-
-        UpdateProgressBar = new ProgressBar { IsVisible = false };
-        SetResource(UpdateProgressBar, ProgressBar.ProgressColorProperty, "BrandAccentStrong");
-
-        var updateCard = new Border
-        {
-            Style = (Style)FindResource("InsetCardStyle"),
-            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(16) },
-            Padding = new Thickness(20),
-            Content = new VerticalStackLayout
-            {
-                Spacing = 10,
-                Children = { UpdateHeader, UpdateStatusLabel, UpdateProgressBar },
-            },
-        };
-
-        PageLayout = new VerticalStackLayout
-        {
-            Padding = new Thickness(32, 28),
-            Spacing = 24,
-            MaximumWidthRequest = 1160,
-            HorizontalOptions = LayoutOptions.Fill,
-            Children = { header, heroCard, servicesSection, activityCard, updateCard },
-        };
-
-        Content = new ScrollView { Content = PageLayout };
-    }
-
-    private static Border CreateIconWell(string imageFile, string? description)
-    {
-        var icon = new Image { Source = ImageSource.FromFile(imageFile) };
-        if (description != null)
-            SemanticProperties.SetDescription(icon, description);
-
-        return new Border
-        {
-            Style = (Style)FindResource("IconWellStyle"),
-            Content = icon,
-        };
-    }
-
-    private static DataTrigger CreateNotReadyTrigger(string readyPath)
-    {
-        var setter = new Setter { Property = Label.TextColorProperty };
-        setter.Value = CreateThemeBinding(setter, FindResource("Warning"), Color.FromArgb("#F2BA6A"));
-
-        var trigger = new DataTrigger(typeof(Label))
-        {
-            Binding = new Binding(readyPath),
-            Value = false,
-        };
-        trigger.Setters.Add(setter);
-        return trigger;
-    }
-
-    private static BindingBase CreateThemeBinding(Setter setter, object light, object dark)
-    {
-        var extension = new AppThemeBindingExtension { Light = light, Dark = dark };
-        var services = new XamlServiceProvider();
-        services.Add(
-            typeof(IProvideValueTarget),
-            new ValueTargetProvider(setter, typeof(Setter).GetProperty(nameof(Setter.Value))!));
-        return ((IMarkupExtension<BindingBase>)extension).ProvideValue(services);
-    }
-
-    private static void SetResource(BindableObject target, BindableProperty property, string key)
-    {
-        target.SetValue(property, FindResource(key));
-    }
-
-    private static object FindResource(string key)
-    {
-        if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out var value))
-            return value;
-
-        throw new KeyNotFoundException($"Resource '{key}' was not found.");
-    }
 }

@@ -432,10 +432,9 @@ public sealed class LocalBridgeServer
             // During shutdown the response stream may already be closed.
             _logger.LogDebug("Print bridge client request was cancelled because the bridge is stopping.");
         }
-        catch (IOException ex)
+        catch (IOException)
         {
             // Intentionally silent for bad local clients; bridge should remain active.
-            _ = ex;
         }
         catch (Exception ex)
         {

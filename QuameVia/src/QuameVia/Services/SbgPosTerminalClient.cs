@@ -128,7 +128,7 @@ public sealed class SbgPosTerminalClient
         }
         try
         {
-        var request = (char)0x02 + xml + (char)0x03;
+        var request = Stx + xml + Etx;
         var requestBytes = Encoding.UTF8.GetBytes(request);
 
         using TcpClient client = new() { NoDelay = true };

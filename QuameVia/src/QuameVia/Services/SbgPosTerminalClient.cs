@@ -198,7 +198,6 @@ public sealed class SbgPosTerminalClient
                     if (value == (byte)Stx)
                     {
                         started = true;
-                        continue;
                     }
                     continue;
                 }
